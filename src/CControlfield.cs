@@ -150,13 +150,10 @@ namespace MarcXmlParserEx
 				ptChildNode = ptCurrentRootNode.FirstChild;
 			
 				sb.Append(ptChildNode.InnerText);
-				// Pads past EndPos so that the Remove after the Insert stays inside the string;
-				// the extra DataLength spaces remain as trailing padding.
 				if (sb.Length < EndPos+1)
 				{
 					//字符串的长度必须是EndPos+1，而且要替换的内容的长度等于EndPos+1-StartPos
-					// EndPos+DataLength+1-sb.Length表示原有的字符串长度与添加值的长度之和
-					sb.Append(' ',EndPos+DataLength+1-sb.Length);
+					sb.Append(' ',EndPos+1-sb.Length);
 				}
 				// 从开始位置插入子字符串
 				sb.Insert(StartPos,sb1.ToString());
@@ -167,9 +164,7 @@ namespace MarcXmlParserEx
 			}
 			else
 			{
-				// A field with no text gets spaces up to EndPos+DataLength+1 before the insert, so
-				// the result is longer than EndPos+1.
-				sb.Append(' ',EndPos+DataLength+1);
+				sb.Append(' ',StartPos);
 				// 从开始位置插入子字符串
 				sb.Insert(StartPos,sb1.ToString());
 				ptCurrentRootNode.AppendChild(ptCurrentRootNode.OwnerDocument.CreateTextNode(sb.ToString()));

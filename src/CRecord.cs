@@ -269,8 +269,7 @@ namespace MarcXmlParserEx
 					if (sb.Length < EndPos+1)
 					{
 						//字符串的长度必须是EndPos+1，而且要替换的内容的长度等于EndPos+1-StartPos
-						// EndPos+DataLength+1-sb.Length表示原有的字符串长度与添加值的长度之和
-						sb.Append(' ',EndPos+DataLength+1-sb.Length);
+						sb.Append(' ',EndPos+1-sb.Length);
 					}
 					// 从开始位置插入子字符串
 					sb.Insert(StartPos,sb1.ToString());
@@ -281,7 +280,7 @@ namespace MarcXmlParserEx
 				}
 				else
 				{
-					sb.Append(' ',EndPos+DataLength+1);
+					sb.Append(' ',StartPos);
 					// 从开始位置插入子字符串
 					sb.Insert(StartPos,sb1.ToString());
 					Leader.AppendChild(ptCurrentRootNode.OwnerDocument.CreateTextNode(sb.ToString()));
@@ -290,7 +289,7 @@ namespace MarcXmlParserEx
 			else
 			{
 				Leader = ptCurrentRootNode.OwnerDocument.CreateElement("leader");
-				sb.Append(' ',EndPos+DataLength+1);
+				sb.Append(' ',StartPos);
 				// 从开始位置插入子字符串
 				sb.Insert(StartPos,sb1.ToString());
 				Leader.AppendChild(ptCurrentRootNode.OwnerDocument.CreateTextNode(sb.ToString()));

@@ -170,6 +170,24 @@ public class RecordRuleTests
 	}
 
 	[Fact]
+	public void ValueByPos_PadsOnlyToEndPos()
+	{
+		CControlfield c = new CControlfield();
+		c.set_ValueByPos("AB", 3, 4);
+		Assert.Equal("   AB", c.Value);
+		c.set_ValueByPos("Z", 7, 7);
+		Assert.Equal("   AB  Z", c.Value);
+
+		CRecord r = new CRecord();
+		r.set_LeaderValueByPos("00510", 0, 4);
+		r.set_LeaderValueByPos("4500", 20, 23);
+		Assert.Equal("00510               4500", r.Leader);
+		CRecord noLeader = Marc.Record("<record/>");
+		noLeader.set_LeaderValueByPos("nam", 5, 7);
+		Assert.Equal("     nam", noLeader.Leader);
+	}
+
+	[Fact]
 	public void IsChanged_SetByEditAfterClear()
 	{
 		CRecords rs = Marc.Load();

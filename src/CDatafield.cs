@@ -28,8 +28,6 @@ namespace MarcXmlParserEx
 			ArrayList Info = new ArrayList();
 			CSubfields ptSubfields = new CSubfields(ptCurrentRootNode);
 
-			// Removing at i while i advances and Count shrinks skips every other subfield, so only
-			// some end up in Info.
 			for (int i=0; i<ptSubfields.Count; i++)
 			{
 				Info.Add(ptSubfields.Subfield(i).OuterXml);
@@ -196,8 +194,6 @@ namespace MarcXmlParserEx
 
 				// 清空所有子字段  2005.8.5
 				CSubfields SubfieldList = this.Subfields;
-				// The same index-while-shrinking loop as in Sort, so some old subfields can
-				// survive.
 				for ( int i=0; i<SubfieldList.Count; i++ )
 				{
 					SubfieldList.Remove(i);

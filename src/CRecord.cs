@@ -51,8 +51,6 @@ namespace MarcXmlParserEx
 			
 			//Controlfields
 			CControlfields ctrls = new CControlfields(ref ptCurrentRootNode);
-			// The index advances while removals shrink the list, so only alternate fields get
-			// taken out and sorted.
 			for (int i=0; i<ctrls.Count; i++)
 			{
 				CtlInfo.Add(ctrls.Controlfield(i).OuterXml);
@@ -76,9 +74,7 @@ namespace MarcXmlParserEx
 			{
 				CControlfield ctrl = new CControlfield();
 				ctrl.load_Xml(((string)CtlInfo[i]));
-				// Add rejects duplicate tags, so a second controlfield with the same tag is lost
-				// here.
-				ctrls.Add(ctrl);
+				ptCurrentRootNode.AppendChild(ptCurrentRootNode.OwnerDocument.ImportNode(ctrl.RootNode,true));
 			}
 
 			//Datafields

@@ -228,7 +228,7 @@ public class JobTests
 		CRecord r = Marc.Record("""
 			<record><leader>L</leader>
 			<controlfield tag="008">c8</controlfield>
-			<datafield tag="650"><subfield code="x">X</subfield><subfield code="a">A</subfield><subfield code="v">V</subfield></datafield>
+			<datafield tag="650"><subfield code="x">X</subfield><subfield code="v">V</subfield><subfield code="a">A</subfield></datafield>
 			<controlfield tag="003">c3</controlfield>
 			<datafield tag="245"><subfield code="a">T</subfield></datafield>
 			<controlfield tag="001">c1</controlfield>

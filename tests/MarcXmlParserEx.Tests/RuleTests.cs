@@ -188,6 +188,15 @@ public class RecordRuleTests
 	}
 
 	[Fact]
+	public void Sort_KeepsRepeatedControlfield()
+	{
+		CRecord r = Marc.Record("<record><controlfield tag='008'>c8</controlfield><controlfield tag='007'>vd</controlfield><controlfield tag='001'>c1</controlfield><controlfield tag='007'>cr</controlfield></record>");
+		r.Sort();
+		Assert.Equal("001 007 007 008", Marc.Children(r.RootNode));
+		Assert.Equal("c1crvdc8", r.RootNode.InnerText);
+	}
+
+	[Fact]
 	public void IsChanged_SetByEditAfterClear()
 	{
 		CRecords rs = Marc.Load();

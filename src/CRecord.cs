@@ -343,7 +343,8 @@ namespace MarcXmlParserEx
 		public string XsltUri_Transform(string XslUri)
 		{
 			XslCompiledTransform cTransform =  new XslCompiledTransform();
-			cTransform.Load(XmlReader.Create(XslUri));
+			using (XmlReader cXslReader = XmlReader.Create(XslUri))
+				cTransform.Load(cXslReader);
 			XmlNodeReader cNodeReader = new XmlNodeReader(ptCurrentRootNode);
 			StringBuilder sb = new StringBuilder();
 			cTransform.Transform(cNodeReader,null,XmlWriter.Create(sb),null);
@@ -368,13 +369,15 @@ namespace MarcXmlParserEx
 		//=========================
 		public void MoveUp()
 		{
-			// Moving a record past its first sibling passes null as the reference node.
-			ptCurrentRootNode.ParentNode.InsertBefore(ptCurrentRootNode,ptCurrentRootNode.PreviousSibling);
+			// The first record has no previous sibling and stays where it is.
+			if (ptCurrentRootNode.PreviousSibling != null)
+				ptCurrentRootNode.ParentNode.InsertBefore(ptCurrentRootNode,ptCurrentRootNode.PreviousSibling);
 		}
 		//=========================
 		public void MoveDown()
 		{
-			ptCurrentRootNode.ParentNode.InsertAfter(ptCurrentRootNode,ptCurrentRootNode.NextSibling);
+			if (ptCurrentRootNode.NextSibling != null)
+				ptCurrentRootNode.ParentNode.InsertAfter(ptCurrentRootNode,ptCurrentRootNode.NextSibling);
 		}
 	}//end of CRecord Class
 }//end of MarcXmlParserEx namespace

@@ -197,7 +197,8 @@ namespace MarcXmlParserEx
 		public string XsltUri_Transform(string XslUri)
 		{
 			XslCompiledTransform xslT = new XslCompiledTransform();
-            xslT.Load( System.Xml.XmlReader.Create( XslUri ));
+            using (System.Xml.XmlReader xslR = System.Xml.XmlReader.Create( XslUri ))
+                xslT.Load( xslR );
 
             XmlNodeReader xmlNR = new XmlNodeReader(ptCurrentDoc);
 

@@ -72,6 +72,12 @@ public class JobTests
 		rs.Record(0).MoveDown();
 		rs.Refresh();
 		Assert.Equal("r5 r6", Marc.Ids(rs));
+		rs.Record(0).MoveUp();
+		rs.Refresh();
+		Assert.Equal("r5 r6", Marc.Ids(rs));
+		rs.Record(1).MoveDown();
+		rs.Refresh();
+		Assert.Equal("r5 r6", Marc.Ids(rs));
 	}
 
 	[Fact]

@@ -73,7 +73,7 @@ namespace MarcXmlParserEx
 			for (int i=0; i<CtlInfo.Count; i++)
 			{
 				CControlfield ctrl = new CControlfield();
-				ctrl.load_Xml(((string)CtlInfo[i]));
+				ctrl.load_Xml((string)CtlInfo[i]);
 				ptCurrentRootNode.AppendChild(ptCurrentRootNode.OwnerDocument.ImportNode(ctrl.RootNode,true));
 			}
 
@@ -114,7 +114,6 @@ namespace MarcXmlParserEx
 				if (ptCurrentRootNode.Attributes.Count>0)
 				{
 					ptCurrentRootNode.Attributes.RemoveAll();
-					int iLength = ptCurrentRootNode.Attributes.Count;
 				}
 				return true;
 			}

@@ -186,9 +186,7 @@ namespace MarcXmlParserEx
 			set
 			{
 				// 根据分隔符“$”拆分子字段字符串
-				string ss = value;
-				string s ="$";
-				char[] chSep = s.ToCharArray();
+				char[] chSep = "$".ToCharArray();
 				int num;
 				CSubfield Subfield;
 
@@ -199,19 +197,19 @@ namespace MarcXmlParserEx
 					SubfieldList.Remove(i);
 				}
 
-				string [] itemized = ss.Split(chSep);
+				string [] itemized = value.Split(chSep);
 				System.Collections.IEnumerator myEnumerator = itemized.GetEnumerator();
 				num = itemized.Length;
 				// Text with no "$" at all becomes one subfield with code "a", and empty text adds
 				// nothing.
 				if (num==1)
 				{
-					if (ss.Length>0)
+					if (value.Length>0)
 					{
 						Subfield = new CSubfield();
 						//2005.8.5新增======================
 						Subfield.Code = "a";
-						Subfield.Value = ss;
+						Subfield.Value = value;
 						SubfieldList = this.Subfields;
 						SubfieldList.Add(Subfield);
 						//==================================
